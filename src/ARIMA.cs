@@ -906,7 +906,7 @@ namespace ARIMA
             warning = "";
             // The p-value is interpolated linearly between tabulated critical values and clamped
             // to [0.01, 0.1]. For the level test, a statistic of 0.40 lies between 0.347 and 0.463
-            // and gives 0.05 + 0.05*(0.053/0.116) ≈ 0.073.
+            // and gives 0.1 - 0.05*(0.053/0.116) ≈ 0.077.
             if (KPSSstat < crit_vals[3])
             {
                 crit_val = crit_probs[3];
@@ -919,15 +919,15 @@ namespace ARIMA
             }
             else if (KPSSstat >= crit_vals[3] && KPSSstat < crit_vals[2])
             {
-                crit_val = crit_probs[2] + (crit_probs[3] - crit_probs[2]) * (KPSSstat - crit_vals[3]) / (crit_vals[2] - crit_vals[3]);
+                crit_val = crit_probs[3] + (crit_probs[2] - crit_probs[3]) * (KPSSstat - crit_vals[3]) / (crit_vals[2] - crit_vals[3]);
             }
             else if (KPSSstat >= crit_vals[2] && KPSSstat < crit_vals[1])
             {
-                crit_val = crit_probs[1] + (crit_probs[2] - crit_probs[1]) * (KPSSstat - crit_vals[2]) / (crit_vals[1] - crit_vals[2]);
+                crit_val = crit_probs[2] + (crit_probs[1] - crit_probs[2]) * (KPSSstat - crit_vals[2]) / (crit_vals[1] - crit_vals[2]);
             }
             else if (KPSSstat >= crit_vals[1] && KPSSstat < crit_vals[0])
             {
-                crit_val = crit_probs[0] + (crit_probs[1] - crit_probs[0]) * (KPSSstat - crit_vals[1]) / (crit_vals[0] - crit_vals[1]);
+                crit_val = crit_probs[1] + (crit_probs[0] - crit_probs[1]) * (KPSSstat - crit_vals[1]) / (crit_vals[0] - crit_vals[1]);
             }
             return crit_val;
         }
@@ -1234,8 +1234,9 @@ namespace ARIMA
                 bool test_stationary = true;
                 if (q > 0)
                 {
-                    // This is the same construction for the MA coefficients, which sit at indices
-                    // p..p+q-1. Unlike the AR matrix, these entries are not negated.
+                    // This is the companion of 1 + theta_1 z + ... + theta_q z^q, for the MA
+                    // coefficients at indices p..p+q-1: -1/theta_q in the corner and
+                    // -theta_i/theta_q below it.
                     Matrix<double> invertible_test_mat = new DenseMatrix(q, q);
                     for (int i = 1; i < q; i++)
                     {
@@ -1249,10 +1250,10 @@ namespace ARIMA
                     }
                     // The last MA coefficient is at index p+q-1, so coef must hold at least p+q
                     // entries.
-                    invertible_test_mat[0, q - 1] = 1 / arma_coef[p + q - 1];
+                    invertible_test_mat[0, q - 1] = -1 / arma_coef[p + q - 1];
                     for (int i = 1; i < q; i++)
                     {
-                        invertible_test_mat[i, q - 1] = (arma_coef[p + i - 1]) / (arma_coef[p + q - 1]);
+                        invertible_test_mat[i, q - 1] = -(arma_coef[p + i - 1]) / (arma_coef[p + q - 1]);
                     }
                     Vector<System.Numerics.Complex> invertible_test_value = invertible_test_mat.Evd().EigenValues;
                     double eigen_calc = 0;
@@ -1862,7 +1863,7 @@ namespace ARIMA
                 // intercept] layout.
                 if (intercept)
                 {
-                    Vector<double> temp = arma_coef;
+                    Vector<double> temp = arma_coef.Clone();
                     for (int i = 0; i < p; i++)
                     {
                         arma_coef[i] = temp[i + 1];
@@ -3383,14 +3384,14 @@ namespace ARIMA
                 {
                     for (int j = p; j > 0; j--)
                     {
-                        X_mat[i, j - 1] = data[ar_used + 1 + i - 1 - j];
+                        X_mat[i, j - 1] = data[ar_used + q + i - j];
                     }
                 }
                 for (int i = 0; i < data.Count - ar_used - q; i++)
                 {
                     for (int j = (p + q); j > p; j--)
                     {
-                        X_mat[i, j - 1] = x_save[ar_used - 1 + (i) + p + q - 1 - j];
+                        X_mat[i, j - 1] = x_save[ar_used + q + p + i - j];
                     }
                 }
                 // Normal-equations OLS of y on lagged data and lagged residuals.

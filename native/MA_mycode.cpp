@@ -43,6 +43,8 @@ namespace
         std::vector<int> powers; // of t, for the mean (0), drift (1) and quad_drift (2) in use
         const double* Y;
         int n;
+        mutable double best_value; // the lowest finite objective evaluated, and where
+        mutable column_vector best_x;
 
         // Residual sum of squares as ARMA_residuals forms the residuals for the AR and MA
         // coefficients in x: the first p stay zero and the MA terms act on past residuals. The
@@ -113,6 +115,11 @@ namespace
         double operator()(const column_vector& x) const
         {
             double value = objective(x);
+            if (value < best_value)
+            {
+                best_value = value;
+                best_x = x;
+            }
             return std::isfinite(value) ? value : 1e10;
         }
     };
@@ -129,7 +136,7 @@ extern "C" double min_wrapper(int p, int q, int d, double* Y, int n, double* ret
     const int k = p + q + (intercept ? 1 : 0) + (drift ? 1 : 0) + (quad_drift ? 1 : 0);
     try
     {
-        arma_likelihood f = { p, q, std::vector<int>(), Y, n };
+        arma_likelihood f = { p, q, std::vector<int>(), Y, n, std::numeric_limits<double>::infinity() };
         if (intercept) f.powers.push_back(0);
         if (drift) f.powers.push_back(1);
         if (quad_drift) f.powers.push_back(2);
@@ -145,16 +152,30 @@ extern "C" double min_wrapper(int p, int q, int d, double* Y, int n, double* ret
             lower(i) = -bound;
             upper(i) = bound;
         }
-        if (searched == 1)
+        try
         {
-            double x0 = x(0);
-            auto along = [&](double v) { column_vector w(1); w(0) = v; return f(w); };
-            dlib::find_min_single_variable(along, x0, lower(0), upper(0), 1e-9, 500, 0.1);
-            x(0) = x0;
+            if (searched == 1)
+            {
+                double x0 = x(0);
+                auto along = [&](double v) { column_vector w(1); w(0) = v; return f(w); };
+                dlib::find_min_single_variable(along, x0, lower(0), upper(0), 1e-9, 500, 0.1);
+                x(0) = x0;
+            }
+            else if (searched > 1)
+            {
+                dlib::find_min_bobyqa(f, x, 2 * searched + 1, lower, upper, 0.1, 1e-6, 20000);
+            }
         }
-        else if (searched > 1)
+        catch (const dlib::error&)
         {
-            dlib::find_min_bobyqa(f, x, 2 * searched + 1, lower, upper, 0.1, 1e-6, 20000);
+            // The search gives up once its evaluations are spent before it has closed in to
+            // the accuracy asked for, as it can on a flat ridge at the edge of the region; the
+            // best point it found inside the region stands. Without one the fit has failed.
+            if (f.best_x.size() != searched)
+            {
+                throw;
+            }
+            x = f.best_x;
         }
         column_vector linear;
         double sum = f.rss(x, linear);

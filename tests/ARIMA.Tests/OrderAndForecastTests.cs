@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
@@ -21,6 +22,18 @@ namespace ARIMA.Tests
             Assert.Equal(1, d_walk);
             Assert.Equal(0, d);
             Assert.True(p > 0 || q > 0);
+        }
+
+        [Fact]
+        public void AutoArima_RunsThroughASeasonalSeriesWhoseFitsReachTheEdgeOfTheRegion()
+        {
+            // Some of the orders searched here exhaust the optimiser's evaluations on a flat ridge.
+            double[] noise = Series.Arma(4, 400, 0, 0, 0);
+            double[] y = noise.Select((e, t) => 5 * Math.Sin(t * 2 * Math.PI / 12) + e).ToArray();
+            model.auto_arima(y, 5, 5, out int p, out int d, out int q);
+
+            Assert.Equal(0, d);
+            Assert.True(p > 0);
         }
 
         [Fact]

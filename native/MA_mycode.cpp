@@ -98,10 +98,8 @@ namespace
         }
 
         // n/2 ln(2 pi) + n/2 ln(sigma^2 + 1e-9) + RSS / (2 (sigma^2 + 1e-9)) with sigma^2 = RSS/n.
-        double objective(const column_vector& x) const
+        double objective(double sum) const
         {
-            column_vector linear;
-            double sum = rss(x, linear);
             if (!std::isfinite(sum))
             {
                 return std::numeric_limits<double>::infinity();
@@ -114,7 +112,8 @@ namespace
         // gets a value far above any likelihood instead.
         double operator()(const column_vector& x) const
         {
-            double value = objective(x);
+            column_vector linear;
+            double value = objective(rss(x, linear));
             if (value < best_value)
             {
                 best_value = value;
@@ -191,7 +190,7 @@ extern "C" double min_wrapper(int p, int q, int d, double* Y, int n, double* ret
             ret[searched + i] = linear(i) / (i == 0 && intercept ? 1 - phi_sum : 1);
         }
         ret[k] = std::sqrt(sum / n);
-        ret[k + 1] = f.objective(x);
+        ret[k + 1] = f.objective(sum);
         return ret[k + 1];
     }
     catch (...)

@@ -3376,7 +3376,7 @@ namespace ARIMA
                 Matrix<double> y_mat = new DenseMatrix(data.Count - (ar_used + q), 1);
                 for (int i = 0; i < y_mat.RowCount; i++)
                 {
-                    y_mat[i, 0] = data[ar_used + q + i];
+                    y_mat[i, 0] = data[ar_used + q + i] - x_mean;
                 }
                 Matrix<double> X_mat = new DenseMatrix(data.Count - ar_used - q, p + q);
 
@@ -3384,7 +3384,7 @@ namespace ARIMA
                 {
                     for (int j = p; j > 0; j--)
                     {
-                        X_mat[i, j - 1] = data[ar_used + q + i - j];
+                        X_mat[i, j - 1] = data[ar_used + q + i - j] - x_mean;
                     }
                 }
                 for (int i = 0; i < data.Count - ar_used - q; i++)

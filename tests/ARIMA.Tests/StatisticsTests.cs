@@ -110,11 +110,10 @@ namespace ARIMA.Tests
             Assert.Equal(10, moments[2], 0);
             Assert.Equal(2, model.estimate_arma_coef(new DenseVector(y), acv, 1, 1, false).Count);
 
-            double mean = y.Average();
-            Vector<double> centred = new DenseVector(y.Select(v => v - mean).ToArray());
-            Vector<double> hannan_rissanen = model.hannan_rissen_estimation(centred, 1, 1, false);
+            Vector<double> hannan_rissanen = model.hannan_rissen_estimation(new DenseVector(y), 1, 1, true);
             Assert.Equal(0.6, hannan_rissanen[0], 1);
             Assert.Equal(0.3, hannan_rissanen[1], 1);
+            Assert.Equal(10, hannan_rissanen[2], 0);
 
             // The AR start moves OLS's constant to the end: [phi, mean * (1 - phi)].
             Vector<double> ar_start = model.alternative_coefficient_initialisation(Series.Arma(9, 2000, 0.6, 0, 10), 1, 0, 0, true);

@@ -93,6 +93,7 @@ namespace ARIMA
             if (wanted_d > 0)
             {
                 input = auto_Arima_wrapper.diff2(input, wanted_d, 1);
+                acv = auto_Arima_wrapper.AutoCovariance(input, maxlag);
                 // Differenced data is modelled without a mean, matching the rule inside
                 // current_best.
                 intercept = false;
@@ -211,9 +212,8 @@ namespace ARIMA
             // inside window look for optimum
             for (int l = 1; l < maxp + 1; l++)
             {
-                // Steps p and q up together. The bound uses the window maximum taken before the
-                // downward pass, and only against maxp.
-                if (maximum + l <= maxp)
+                // Steps p and q up together, while the larger of the two stays within maxp.
+                if (Math.Max(current_best_index, optimal_q_temp) + l <= maxp)
                 {
                     temp_value = auto_Arima_wrapper.current_best(input, acv, current_best_index + l, optimal_d_temp, optimal_q_temp + l, intercept, drift, quad_drift, out current_best_arma_coef);
                     if (current_best_value > temp_value)
@@ -1809,7 +1809,7 @@ namespace ARIMA
             minu = Math.Min(minA, minP);
             // The plot limits pad the smallest value by 0.01 and the largest by 0.2.
             minu = Math.Min(minu, lower) - 0.01;
-            maxu = Math.Min((maxP + 0.2), (maxA + 0.2));
+            maxu = Math.Max((maxP + 0.2), (maxA + 0.2));
         }
 
 
@@ -2103,7 +2103,7 @@ namespace ARIMA
             Vector<double> xm = x - x_mean;
             MatrixBuilder<double> M = Matrix<double>.Build;
             Matrix<double> temp = M.Dense(xm.Count, 1, 0);
-            temp.SetSubMatrix(x.Count - res.Count, res.Count, 0, 1, res.ToColumnMatrix());
+            temp.SetSubMatrix(x.Count - res.Count, res.Count, 0, 1, (res * sigma2_e).ToColumnMatrix());
             Matrix<double> innovs = xm.ToColumnMatrix() - temp;
 
             // The first 3*order innovations are dropped as burn-in for the long AR fit.
@@ -2455,7 +2455,7 @@ namespace ARIMA
             Vector<double> xm = x - x_mean;
             MatrixBuilder<double> M = Matrix<double>.Build;
             Matrix<double> temp = M.Dense(xm.Count, 1, 0);
-            temp.SetSubMatrix(x.Count - res.Count, res.Count, 0, 1, res.ToColumnMatrix());
+            temp.SetSubMatrix(x.Count - res.Count, res.Count, 0, 1, (res * sigma2_e).ToColumnMatrix());
             Matrix<double> innovs = xm.ToColumnMatrix() - temp;
 
             int l_ic = 3 * order;
@@ -3879,6 +3879,7 @@ namespace ARIMA
             {
                 input_new = input;
             }
+            acv = AutoCovariance(input_new, maxLag);
             // check intercept
             if (d == 0)
             {

@@ -94,7 +94,7 @@ namespace ARIMA.Tests
 
             model.ACF2(y, 10, out double maxu, out double minu);
             double[] acf_lags = acf.Skip(1).ToArray();
-            Assert.Equal(Math.Min(acf_lags.Max(), pacf.Max()) + 0.2, maxu, 10);
+            Assert.Equal(Math.Max(acf_lags.Max(), pacf.Max()) + 0.2, maxu, 10);
             Assert.Equal(Math.Min(Math.Min(acf_lags.Min(), pacf.Min()), -2 / Math.Sqrt(y.Length)) - 0.01, minu, 10);
         }
 

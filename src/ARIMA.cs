@@ -189,7 +189,6 @@ namespace ARIMA
             // create bounding window
             int[] window_bounds = new int[] { current_best_index, optimal_q_temp };
             int minimum = window_bounds.Min();
-            int maximum = window_bounds.Max();
             for (int k = 1; k < maxp + 1; k++)
             {
                 // Steps p and q down together by k. A pair is tried only while both stay at or
@@ -3864,7 +3863,6 @@ namespace ARIMA
             // get auto_covariance parameters
             int maxLag = 20;
             double[] acv = new double[maxLag + 1];
-            acv = AutoCovariance(input, maxLag);
             bool intercept = true;
             bool drift = false;
             bool quad_drift = false;

@@ -1017,7 +1017,7 @@ namespace ARIMA
             Vector<double> y = VB.Dense(x_dim);
             // Needs at least one element, because x[0] is read unconditionally.
             y[0] = x[0];
-            double xi = (double)0;
+            double xi = 0;
             for (int i = 1; i < x_dim; i++)
             {
                 xi = x[i];
@@ -1376,7 +1376,7 @@ namespace ARIMA
             double p_array = 0;
             for (int i = 0; i < p; i++)
             {
-                p_array = p_array + (double)coef[i];
+                p_array = p_array + coef[i];
             }
             // This turns a mean into a regression constant. For a mean of 10 with AR coefficients
             // 0.5 and 0.2, the constant is 10*(1-0.7) = 3.
@@ -1406,25 +1406,25 @@ namespace ARIMA
                     Vector<double> data_part = data_d.SubVector(t - p - p_minus_q, p);
 
                     Vector<double> resid_part = resid_arma.SubVector(t - q, q);
-                    double inner_product = (Vector<double>)data_part * (Vector<double>)phi;
-                    double inner_product2 = (Vector<double>)resid_part * (Vector<double>)theta;
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept - inner_product - inner_product2;
+                    double inner_product = data_part * phi;
+                    double inner_product2 = resid_part * theta;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept - inner_product - inner_product2;
                 }
                 else if (p > 0 && q == 0)
                 {
                     Vector<double> data_part = data_d.SubVector(t - p, p);
-                    double inner_product = (Vector<double>)data_part * (Vector<double>)phi;
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept - inner_product;
+                    double inner_product = data_part * phi;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept - inner_product;
                 }
                 else if (p == 0 && q > 0)
                 {
                     Vector<double> resid_part = resid_arma.SubVector(t - q, q);
-                    double inner_product = (Vector<double>)resid_part * (Vector<double>)theta;
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept - inner_product;
+                    double inner_product = resid_part * theta;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept - inner_product;
                 }
                 else if (p == 0 && q == 0)
                 {
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept;
                 }
             }
             // The padding is stripped off, so the result aligns index-for-index with data.
@@ -1471,25 +1471,25 @@ namespace ARIMA
                     Vector<double> data_part = data_d.SubVector(t - p, p);
 
                     Vector<double> resid_part = resid_arma.SubVector(t - q, q);
-                    double inner_product = (Vector<double>)data_part * (Vector<double>)phi;
-                    double inner_product2 = (Vector<double>)resid_part * (Vector<double>)theta;
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept - inner_product - inner_product2;
+                    double inner_product = data_part * phi;
+                    double inner_product2 = resid_part * theta;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept - inner_product - inner_product2;
                 }
                 else if (p > 0 && q == 0)
                 {
                     Vector<double> data_part = data_d.SubVector(t - p, p);
-                    double inner_product = (Vector<double>)data_part * (Vector<double>)phi;
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept - inner_product;
+                    double inner_product = data_part * phi;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept - inner_product;
                 }
                 else if (p == 0 && q > 0)
                 {
                     Vector<double> resid_part = resid_arma.SubVector(t - q, q);
-                    double inner_product = (Vector<double>)resid_part * (Vector<double>)theta;
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept - inner_product;
+                    double inner_product = resid_part * theta;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept - inner_product;
                 }
                 else if (p == 0 && q == 0)
                 {
-                    resid_arma[t] = (double)data_d[t - p_minus_q] - intercept;
+                    resid_arma[t] = data_d[t - p_minus_q] - intercept;
                 }
             }
             return resid_arma.SubVector(p_minus_q, data_dim);
@@ -1516,7 +1516,7 @@ namespace ARIMA
             Matrix<double> ar_params = new DenseMatrix((p + 1));
             if (p > 0)
             {
-                ar_params = (DenseMatrix)estimate_ar_coef(acv, p, q);
+                ar_params = estimate_ar_coef(acv, p, q);
             }
 
             DenseVector ar_params_data_vec = new DenseVector(p + 1);
@@ -1661,12 +1661,12 @@ namespace ARIMA
             for (int i = 0; i < (q + 1); i++)
             {
                 Vector<double> temp_col_1 = ta.SubVector(i, q + 1 - i);
-                DenseMatrix temp_col_1_matrix = (DenseMatrix)temp_col_1.ToColumnMatrix();
+                Matrix<double> temp_col_1_matrix = temp_col_1.ToColumnMatrix();
                 A1.SetSubMatrix(0, q + 1 - i, i, 1, temp_col_1_matrix);
                 Vector<double> temp_col_2 = ta.SubVector(0, q + 1 - i);
                 Matrix<double> temp_col_2_matrix = temp_col_2.ToColumnMatrix();
                 A2.SetSubMatrix(i, q + 1 - i, i, 1, temp_col_2_matrix);
-                DenseMatrix temp_col_2_matrix_transpose = (DenseMatrix)A2.Transpose();
+                Matrix<double> temp_col_2_matrix_transpose = A2.Transpose();
                 // A is rebuilt each pass. Only the value after the final pass, with all columns of
                 // A1 and A2 filled, is used.
                 A = A1 + temp_col_2_matrix_transpose;
@@ -2079,7 +2079,7 @@ namespace ARIMA
             Vector<double> clone_vec = x.Clone();
             for (int i = 0; i < data_dim; i++)
             {
-                x[i] = (double)clone_vec[data_dim - i - 1];
+                x[i] = clone_vec[data_dim - i - 1];
             }
             return x;
         }
@@ -2107,7 +2107,7 @@ namespace ARIMA
 
             // The first 3*order innovations are dropped as burn-in for the long AR fit.
             int l_ic = 3 * order;
-            Matrix<double> y = ((Matrix<double>)innovs).SubMatrix(l_ic, n_use - l_ic, 0, 1);
+            Matrix<double> y = innovs.SubMatrix(l_ic, n_use - l_ic, 0, 1);
             int order_plus_intercept = order;
             if (intercept)
             {
@@ -2458,7 +2458,7 @@ namespace ARIMA
             Matrix<double> innovs = xm.ToColumnMatrix() - temp;
 
             int l_ic = 3 * order;
-            Matrix<double> y = ((Matrix<double>)innovs).SubMatrix(l_ic, n_use - l_ic, 0, 1);
+            Matrix<double> y = innovs.SubMatrix(l_ic, n_use - l_ic, 0, 1);
             int order_plus_intercept = order;
             if (intercept)
             {
@@ -2572,7 +2572,7 @@ namespace ARIMA
                 double temp_sum = 0;
                 for (int i = 0; i < order; i++)
                 {
-                    temp_sum = temp_sum + (double)coef[i];
+                    temp_sum = temp_sum + coef[i];
                 }
 
                 intercept2 = intercept2 * (1.0 - temp_sum);
@@ -2580,7 +2580,7 @@ namespace ARIMA
                 Vector<double> temp_B = phi.Clone();
                 for (int i = 0; i < order; i++)
                 {
-                    phi[i] = (double)temp_B[(order - 1 - i)];
+                    phi[i] = temp_B[(order - 1 - i)];
                 }
             }
 
@@ -2591,7 +2591,7 @@ namespace ARIMA
             {
                 // Recursive forecast: each prediction enters the window and the oldest value
                 // leaves. phi is reversed only in the intercept branch.
-                f_cst[i] = intercept2 + ((Vector<double>)phi * (Vector<double>)X);
+                f_cst[i] = intercept2 + (phi * X);
                 prepend = new DenseVector(order + 1);
                 prepend.SetSubVector(0, order, X);
                 prepend[order] = f_cst[i];
@@ -2608,7 +2608,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 psi_temp = psi.SubVector(0, i + 1);
-                sqrt_val = Math.Sqrt((Vector<double>)psi_temp * (Vector<double>)psi_temp);
+                sqrt_val = Math.Sqrt(psi_temp * psi_temp);
                 sd_temp[i] = sd_val * sqrt_val;
             }
             // Two-sided z value. For ci = 0.95, -InvCDF(0.025) ≈ 1.96.
@@ -2651,14 +2651,14 @@ namespace ARIMA
                     forward = psi.SubVector(0, j);
                     reverse = phi_extend.SubVector(0, j);
                     Vector<double> reverse2 = VectorReverse(reverse);
-                    psi[j] = theta_extend[j - 1] + ((Vector<double>)forward * (Vector<double>)reverse2);
+                    psi[j] = theta_extend[j - 1] + (forward * reverse2);
                 }
                 else
                 {
                     forward = psi.SubVector(0, j);
                     Vector<double> forward2 = VectorReverse(forward);
                     forward = forward2.SubVector(0, p);
-                    psi[j] = forward * (Vector<double>)phi;
+                    psi[j] = forward * phi;
                 }
             }
 
@@ -2689,7 +2689,7 @@ namespace ARIMA
             {
                 for (int j = 0; j < Math.Min(i, q); j++)
                 {
-                    x_temp[i] = x_temp[i] - (double)theta[j] * x_temp[i - j - 1];
+                    x_temp[i] = x_temp[i] - theta[j] * x_temp[i - j - 1];
                 }
             }
             x_fcst = new DenseVector(nstep);
@@ -2697,7 +2697,7 @@ namespace ARIMA
             Vector<double> reverse_theta = VectorReverse(theta);
             for (int i = 0; i < nstep; i++)
             {
-                x_fcst[i] = use_intercept2 + ((Vector<double>)reverse_theta * (Vector<double>)prepend2);
+                x_fcst[i] = use_intercept2 + (reverse_theta * prepend2);
                 DenseVector prepend = new DenseVector(q + 1);
                 prepend.SetSubVector(0, q, prepend2);
                 prepend2 = prepend.SubVector(1, q);
@@ -2712,7 +2712,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 psi_temp2 = psi_temp.SubVector(0, i + 1);
-                sqrt_val = Math.Sqrt((Vector<double>)psi_temp2 * (Vector<double>)psi_temp2);
+                sqrt_val = Math.Sqrt(psi_temp2 * psi_temp2);
                 sd_temp[i] = sigma_hat * sqrt_val;
             }
             double confidence = -1 * Normal.InvCDF(0, 1, (1 - ci) / 2);
@@ -2739,7 +2739,7 @@ namespace ARIMA
                 double temp_sum = 0;
                 for (int i = 0; i < p; i++)
                 {
-                    temp_sum = temp_sum + (double)phi[i];
+                    temp_sum = temp_sum + phi[i];
                 }
                 // The mean is converted to a constant, as in ARMA_residuals.
                 intercept2 = intercept2 * (1 - temp_sum);
@@ -2772,7 +2772,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 Vector<double> psi_temp2 = psi.SubVector(0, i + 1);
-                double sqrt_val = Math.Sqrt((Vector<double>)psi_temp2 * (Vector<double>)psi_temp2);
+                double sqrt_val = Math.Sqrt(psi_temp2 * psi_temp2);
                 sd_temp_original[i] = sigma_e * sqrt_val;
             }
             sd_temp_original = confidence * sd_temp_original;
@@ -2886,7 +2886,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 Vector<double> psi_temp = psi.SubVector(0, i + 1);
-                double sqrt_val = Math.Sqrt((Vector<double>)psi_temp * (Vector<double>)psi_temp);
+                double sqrt_val = Math.Sqrt(psi_temp * psi_temp);
                 sd_temp[i] = sigma_e * sqrt_val;
             }
             sd_temp = confidence * sd_temp;
@@ -3002,7 +3002,7 @@ namespace ARIMA
             }
 
             Vector<double> x_arma = data_vec.Clone() - intercept2;
-            x_arma[0] = x_arma[0] - ((Vector<double>)phi)[0] * epsilon_begin;
+            x_arma[0] = x_arma[0] - phi[0] * epsilon_begin;
             VectorBuilder<double> VB = Vector<double>.Build;
             Vector<double> x_start = VB.Dense(p);
             Vector<double> ep_start = VB.Dense(q);
@@ -3012,7 +3012,7 @@ namespace ARIMA
             {
                 // Recursion: data minus the AR terms on past data minus the MA terms on past
                 // innovations. The windows hold the most recent value first.
-                x_arma[i] = x_arma[i] - (Vector<double>)phi * x_start - (Vector<double>)theta * ep_start;
+                x_arma[i] = x_arma[i] - phi * x_start - theta * ep_start;
                 Vector<double> prepend_x = VB.Dense(p + 1);
                 Vector<double> prepend_ep = VB.Dense(q + 1);
                 prepend_x[0] = data[i];
@@ -3080,7 +3080,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 Vector<double> psi_temp2 = psi.SubVector(0, i + 1);
-                double sqrt_val = Math.Sqrt((Vector<double>)psi_temp2 * (Vector<double>)psi_temp2);
+                double sqrt_val = Math.Sqrt(psi_temp2 * psi_temp2);
                 sd_temp[i] = std_dev * sqrt_val;
             }
 
@@ -3155,7 +3155,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 Vector<double> psi_temp2 = psi.SubVector(0, i + 1);
-                double sqrt_val = Math.Sqrt((Vector<double>)psi_temp2 * (Vector<double>)psi_temp2);
+                double sqrt_val = Math.Sqrt(psi_temp2 * psi_temp2);
                 sd_temp[i] = sigma_e * sqrt_val;
             }
             sd_temp = confidence * sd_temp;
@@ -3197,7 +3197,7 @@ namespace ARIMA
             Vector<double> X = x.SubVector(x.Count - order, order);
             for (int i = 0; i < nstep; i++)
             {
-                f_cst[i] = intercept2 + (Vector<double>)phi * (Vector<double>)X;
+                f_cst[i] = intercept2 + phi * X;
                 DenseVector prepend = new DenseVector(order + 1);
                 prepend.SetSubVector(0, order, X);
                 prepend[order] = f_cst[i];
@@ -3272,7 +3272,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 Vector<double> psi_temp2 = psi.SubVector(0, i + 1);
-                double sqrt_val = Math.Sqrt((Vector<double>)psi_temp2 * (Vector<double>)psi_temp2);
+                double sqrt_val = Math.Sqrt(psi_temp2 * psi_temp2);
                 sd_temp[i] = std_dev * sqrt_val;
             }
             sd_temp = confidence * sd_temp;
@@ -3315,7 +3315,7 @@ namespace ARIMA
             Vector<double> reverse_theta = VectorReverse(theta);
             for (int i = 0; i < nstep; i++)
             {
-                x_fcst[i] = intercept2 + ((Vector<double>)reverse_theta * (Vector<double>)prepend);
+                x_fcst[i] = intercept2 + (reverse_theta * prepend);
                 DenseVector prepend_t = new DenseVector(theta_count + 1);
                 prepend_t.SetSubVector(0, theta_count, prepend);
                 prepend = prepend_t.SubVector(1, theta_count);
@@ -3500,7 +3500,7 @@ namespace ARIMA
             for (int i = 1; i < nstep; i++)
             {
                 Vector<double> psi_temp = psi.SubVector(0, i + 1);
-                double sqrt_val = Math.Sqrt((Vector<double>)psi_temp * (Vector<double>)psi_temp);
+                double sqrt_val = Math.Sqrt(psi_temp * psi_temp);
                 sd_temp[i] = sigma_e * sqrt_val;
             }
             sd_temp = confidence * sd_temp;

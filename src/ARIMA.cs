@@ -77,11 +77,9 @@ namespace ARIMA
             bool drift = false;
             bool quad_drift = false;
             ARIMA auto_Arima_wrapper = new ARIMA();
-            double[] acv = new double[maxlag + 1];
-            acv = auto_Arima_wrapper.AutoCovariance(input, maxlag);
+            double[] acv = auto_Arima_wrapper.AutoCovariance(input, maxlag);
             auto_Arima_wrapper.ACF(input, maxlag);
             Vector<double> yvec = new DenseVector(input);
-            Vector<double> acv_vec = new DenseVector(acv);
             Vector<double> Y = new DenseVector(input);
             string kpssarg = "kpss_level";
             double alpha = 0.05;
@@ -238,8 +236,7 @@ namespace ARIMA
             // the same differenced input.
             for (int i = 0; i < yvec.Count; i++)
             {
-                double temp_val = resid_arma[i];
-                x[i] = temp_val;
+                x[i] = resid_arma[i];
             }
             double p_value_BoxTest = auto_Arima_wrapper.BoxTest(x, pBox_lag, type);
             Console.WriteLine("p_value_BoxTest   {0}", p_value_BoxTest);
@@ -282,8 +279,7 @@ namespace ARIMA
                 num_quad_drift = 1;
             }
             #endregion useful parameters
-            Vector<double> yvec = new DenseVector(1);
-            yvec = new DenseVector(input);
+            Vector<double> yvec = new DenseVector(input);
             Vector<double> acv_vec = new DenseVector(acv);
 
             Vector<double> initial_coefs = new DenseVector(1);
@@ -431,8 +427,7 @@ namespace ARIMA
             double[] x = new double[resid_arma.Count];
             for (int i = 0; i < yvec.Count; i++)
             {
-                double temp_val = resid_arma[i];
-                x[i] = temp_val;
+                x[i] = resid_arma[i];
             }
             p_value_bt = arima_wrapper.BoxTest(x, pBox_lag, type);
             loglike = current_best_value;
@@ -480,8 +475,7 @@ namespace ARIMA
                 num_quad_drift = 1;
             }
             #endregion useful parameters
-            Vector<double> yvec = new DenseVector(1);
-            yvec = new DenseVector(input);
+            Vector<double> yvec = new DenseVector(input);
             Vector<double> acv_vec = new DenseVector(acv);
 
             Vector<double> initial_coefs = new DenseVector(1);
@@ -619,8 +613,7 @@ namespace ARIMA
             double[] x = new double[resid_arma.Count];
             for (int i = 0; i < yvec.Count; i++)
             {
-                double temp_val = resid_arma[i];
-                x[i] = temp_val;
+                x[i] = resid_arma[i];
             }
             p_value_bt = arima_wrapper.BoxTest(x, pBox_lag, type);
         }
@@ -669,8 +662,7 @@ namespace ARIMA
             ARIMA current_wrapper = new ARIMA();
 
             #region fit_coefs
-            Vector<double> yvec = new DenseVector(1);
-            yvec = new DenseVector(input);
+            Vector<double> yvec = new DenseVector(input);
             Vector<double> acv_vec = new DenseVector(acv);
             Vector<double> initial_coefs = new DenseVector(1);
             double current_best_value = 0;
@@ -812,8 +804,7 @@ namespace ARIMA
         {
             bool hypo = true;
             string warning_new = "";
-            double q1 = 0;
-            q1 = KPSS_Test(y, alpha, test, out warning_new);
+            double q1 = KPSS_Test(y, alpha, test, out warning_new);
             warning = warning_new;
             // Differencing continues while the KPSS p-value is below alpha, that is, while
             // stationarity is rejected.
@@ -953,7 +944,6 @@ namespace ARIMA
             VectorBuilder<double> VB = Vector<double>.Build;
             Vector<double> s2h_l = VB.Dense(num_lags);
             Vector<double> KPSSstat = VB.Dense(num_lags);
-            Vector<double> int_vec = VB.Dense(num_lags);
 
             if (lags[num_lags - 1] >= T)
             {
@@ -968,7 +958,6 @@ namespace ARIMA
         public double KPSS_testReg2(Vector<double> res, int T, int testLags)
         {
             VectorBuilder<double> VB = Vector<double>.Build;
-            Vector<double> covlags = VB.Dense(testLags + 1);
             Vector<double> gammaIntHat = VB.Dense(testLags + 1);
             int length = res.Count;
             for (int i = 0; i < testLags + 1; i++)
@@ -1355,7 +1344,6 @@ namespace ARIMA
         {
             DenseVector data_d = new DenseVector(data);
             int data_dim = data_d.Count;
-            DescriptiveStatistics x_temp = new DescriptiveStatistics(data_d);
             int p_minus_q = 0;
             // When q > p, the residual buffer is padded by q-p leading zeros so that
             // resid_arma.SubVector(t-q, q) never starts below index 0.
@@ -1437,7 +1425,6 @@ namespace ARIMA
         {
             DenseVector data_d = new DenseVector(data);
             int data_dim = data_d.Count;
-            DescriptiveStatistics x_temp = new DescriptiveStatistics(data_d);
             int p_minus_q = 0;
             if ((p - q) < 0)
             {
@@ -1599,7 +1586,6 @@ namespace ARIMA
             // Lag equations q+1..q+p are used (modified Yule–Walker). The lag offset q skips lags
             // where the MA part still contributes.
             Matrix<double> input = acv.ToColumnMatrix().SubMatrix(q + 1, p, 0, 1);
-            MatrixBuilder<double> M = Matrix<double>.Build;
             for (int i = 0; i < p; i++)
             {
                 for (int j = 0; j < p; j++)
@@ -1793,8 +1779,7 @@ namespace ARIMA
 
             Array.Copy(acf, 1, acfValues, 0, maxLag);
 
-            double[] pacfValues = new double[maxLag];
-            pacfValues = PACF(input, maxLag);
+            double[] pacfValues = PACF(input, maxLag);
 
             double minA = acfValues.Min();
             double maxA = acfValues.Max();
@@ -1936,7 +1921,6 @@ namespace ARIMA
             out Vector<double> coef, out Vector<double> stderr, out Vector<double> residuals, out double x_mean, out double sigma2_e)
         {
             int n_used = x.Count;
-            DescriptiveStatistics x_temp = new DescriptiveStatistics(x); // mean and variance
 
             // The order must be between 1 and the series length.
             if (order <= 0)
@@ -1947,7 +1931,6 @@ namespace ARIMA
             {
                 throw new System.NotImplementedException("'order.max' must be < sample size");
             }
-            DescriptiveStatistics x_temp1 = new DescriptiveStatistics(x); // mean and variance
             MatrixBuilder<double> M = Matrix<double>.Build;
             Matrix<double> embed_MA = embed(x, order + 1);
             // Column 0 is the response. The remaining order columns are lags 1..order.
@@ -2034,7 +2017,6 @@ namespace ARIMA
                 X1.SetSubMatrix(0, rows, 0, k - 1, X);
             }
 
-            VectorBuilder<double> VB = Vector<double>.Build;
             // Coefficients come from a thin QR solve on X as passed.
             coef = X.QR(MathNet.Numerics.LinearAlgebra.Factorization.QRMethod.Thin).Solve(Y);
             Vector<double> Y_fitted = X * coef;
@@ -2200,8 +2182,6 @@ namespace ARIMA
         private Vector<double> initialize_arma(Vector<double> data_V, int p, int q, bool intercept)
         {
             int n = data_V.Count;
-            // For ARMA(2,1) this is max(2, 2) = 2.
-            double yhat_used = Math.Max(p, (q + 1));
 
             double bic_val = Math.Pow(10, 10);
             Vector<double> residual_vector = data_V;
@@ -2312,7 +2292,6 @@ namespace ARIMA
         #region ARIMA_coef_ini
         private Vector<double> ARIMA_coef_ini(double[] data, int p, int d, int q)
         {
-            VectorBuilder<double> VB = Vector<double>.Build;
             DenseVector data_new = new DenseVector(data);
 
             bool intercept = true;
@@ -2326,7 +2305,6 @@ namespace ARIMA
         private Vector<double> initialize_arima(Vector<double> data_V, int p, int d, int q, bool intercept)
         {
             int n = data_V.Count;
-            double yhat_used = Math.Max(p, (q + 1));
 
             double bic_val = Math.Pow(10, 10);
             Vector<double> residual_vector = data_V;
@@ -2553,7 +2531,6 @@ namespace ARIMA
             out Vector<double> upperB, double ci = 0.95)
         {
             int n_used = x.Count;
-            DescriptiveStatistics x_temp = new DescriptiveStatistics(x);
             if (order <= 0)
             {
                 throw new System.NotImplementedException("'order.max' must be > 0");
@@ -2745,7 +2722,6 @@ namespace ARIMA
                 intercept2 = intercept2 * (1 - temp_sum);
             }
             VectorBuilder<double> VB = Vector<double>.Build;
-            MatrixBuilder<double> MB = Matrix<double>.Build;
             Vector<double> reverse_phi = VectorReverse(phi);
             Vector<double> reverse_theta = VectorReverse(theta);
             Vector<double> prepend_data = data_new.SubVector(data_new.Count - p, p);
@@ -2794,7 +2770,6 @@ namespace ARIMA
                 intercept2 = coef[coef.Count - 1];
             }
             VectorBuilder<double> VB = Vector<double>.Build;
-            MatrixBuilder<double> MB = Matrix<double>.Build;
             Vector<double> reverse_phi = VectorReverse(phi);
             Vector<double> reverse_theta = VectorReverse(theta);
             Vector<double> prepend_data = data_new.SubVector(data_new.Count - p, p);
@@ -2987,8 +2962,6 @@ namespace ARIMA
             // (1 - arL*B)*x.arma =  (1 - coef*B)*err
             DenseVector data_vec = new DenseVector(data);
             int data_length = data_vec.Count;
-            DescriptiveStatistics x_d = new DescriptiveStatistics(data_vec);
-            double mean_data = x_d.Mean;
             // The first innovation is seeded with the average of the first two observations.
             double epsilon_begin = (data_vec[0] + data_vec[1]) * (0.5);
             double intercept2 = 0;
@@ -3168,7 +3141,6 @@ namespace ARIMA
             bool intercept, Vector<double> coef, int nstep)
         {
             int n_used = x.Count;
-            DescriptiveStatistics x_temp = new DescriptiveStatistics(x);
             if (order <= 0)
             {
                 throw new System.NotImplementedException("'order.max' must be > 0");
@@ -3177,7 +3149,6 @@ namespace ARIMA
             {
                 throw new System.NotImplementedException("'order.max' must be < sample size");
             }
-            VectorBuilder<double> VB = Vector<double>.Build;
             Vector<double> phi = coef.SubVector(0, order);
             double intercept2 = 0;
 
@@ -3300,7 +3271,6 @@ namespace ARIMA
             {
                 theta = coef.SubVector(0, theta_count);
             }
-            VectorBuilder<double> VB = Vector<double>.Build;
             Vector<double> x_temp = x.Clone();
             for (int i = 1; i < n_used; i++)
             {
@@ -3340,7 +3310,6 @@ namespace ARIMA
                 theta_count = theta_count - 1;
                 theta = coef.SubVector(0, theta_count);
             }
-            VectorBuilder<double> VB = Vector<double>.Build;
             Vector<double> x_temp = data_new.Clone() - intercept2;
             for (int i = 1; i < data_dim; i++)
             {
@@ -3525,7 +3494,6 @@ namespace ARIMA
 
 
             DenseVector train_data_diff = diff_data;
-            DenseVector data_new = new DenseVector(data);
             Vector<double> f_fcst = current_wrapper2.ARMA_forecast_New(train_data_diff, p, q, coef, intercept,
                 residuals, nstep);
             double[] temp_data = data;
@@ -3538,13 +3506,11 @@ namespace ARIMA
                 temp_data = diff(temp_data, 1);
             }
 
-            Vector<double> val2 = new DenseVector(train_data_diff.Count + 1);
             // Integration runs from the deepest level back up: cumulative sum, then add that
             // level's last value. Data 1, 3, 6 (d=1) with forecasts 2, 2 gives 8, 10.
             for (int i = 0; i < d; i++)
             {
                 double temp = diff_train[d - 1 - i];
-                Vector<double> val = new DenseVector(f_fcst.Count + 1);
                 // cumsum_Vec returns a new vector each pass, so the residual and data inputs stay
                 // untouched.
                 f_fcst = current_wrapper2.cumsum_Vec(f_fcst);
@@ -3862,7 +3828,7 @@ namespace ARIMA
             int d = optimal_d;
             // get auto_covariance parameters
             int maxLag = 20;
-            double[] acv = new double[maxLag + 1];
+            double[] acv;
             bool intercept = true;
             bool drift = false;
             bool quad_drift = false;

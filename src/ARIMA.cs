@@ -35,7 +35,7 @@ namespace ARIMA
         public static int q_std_error;
         public static bool intercept_std_error;
         #region functionsAndStructures
-        #region imported_fortran_functions
+        #region imported_native_functions
         /// <summary>
         /// Native entry point. On exit, ret holds the optimised coefficients followed by sigma and
         /// the objective value (see dlib_estimation). Parameter order and types must match the
@@ -108,13 +108,13 @@ namespace ARIMA
             // Starts from (2,2), then tries (0,0), (1,0) and (0,1), keeping whichever has the
             // lowest AIC. Differencing has already been applied to input, so d here only controls
             // the intercept choice inside current_best.
-            double num = auto_Arima_wrapper.current_best(input, acv, p, d, q, intercept, drift, quad_drift, out current_best_arma_coef);
+            double check_AIC_two_two = auto_Arima_wrapper.current_best(input, acv, p, d, q, intercept, drift, quad_drift, out current_best_arma_coef);
             // The (2,2) coefficients are kept as the baseline even though the comparison below is
             // what decides whether (2,2) wins.
             Vector<double> optimal_arma_coef = current_best_arma_coef;
-            if (current_best_value > num)
+            if (current_best_value > check_AIC_two_two)
             {
-                current_best_value = num;
+                current_best_value = check_AIC_two_two;
                 current_best_index = p;
                 optimal_q_temp = q;
             }
@@ -683,11 +683,11 @@ namespace ARIMA
             {
                 initial_coefs = estimate_arma_coef(yvec, acv_vec, p, q, intercept); // initial parameter values;
 
-                bool test_AIC = current_wrapper.stat_invert_test_fn(initial_coefs, p, d, q, intercept, drift, yvec);
+                bool test_init_coef = current_wrapper.stat_invert_test_fn(initial_coefs, p, d, q, intercept, drift, yvec);
 
                 // When the moment-based starting values fail the stationarity/invertibility check,
                 // the optimiser starts from all zeros plus zero drift terms instead.
-                if (!test_AIC)
+                if (!test_init_coef)
                 {
                     Console.WriteLine("Coefficients are not stationary and/or invertible");
                     bool temp_init_test = false;
@@ -1113,8 +1113,8 @@ namespace ARIMA
         #region BoxTest
         public double BoxTest(double[] x, int lag, string type)
         {
-            ARIMA IG = new ARIMA();
-            double[] cor = IG.ACF(x, lag);
+            ARIMA current_wrapper = new ARIMA();
+            double[] cor = current_wrapper.ACF(x, lag);
             double[] corrs = new double[lag];
             // Drops lag 0 (always 1) and keeps lags 1..lag. ACF must therefore return at least
             // lag+1 values.
@@ -1180,46 +1180,46 @@ namespace ARIMA
             }
             if (!coef_test_isnan)
             {
-                #region invertibility
-                bool test_invertibility = true;
+                #region stationary test
+                bool test_stationary = true;
                 if (p > 0)
                 {
                     // This is a companion-style matrix built from the AR coefficients scaled by
                     // 1/phi_p. Its eigenvalues are tested below and must all have squared modulus
                     // strictly above 1.
-                    Matrix<double> invertible_test_mat = new DenseMatrix(p, p);
+                    Matrix<double> stationary_test_mat = new DenseMatrix(p, p);
                     for (int i = 1; i < p; i++)
                     {
                         for (int j = 0; j < p - 1; j++)
                         {
                             if (i - 1 == j)
                             {
-                                invertible_test_mat[i, j] = 1;
+                                stationary_test_mat[i, j] = 1;
                             }
                         }
                     }
                     // Entry [0, p-1] is 1/phi_p and the others are -phi_i/phi_p, so a zero phi_p
                     // gives infinity. This is why zeros are rejected above.
-                    invertible_test_mat[0, p - 1] = 1 / arma_coef[p - 1];
+                    stationary_test_mat[0, p - 1] = 1 / arma_coef[p - 1];
                     for (int i = 1; i < p; i++)
                     {
-                        invertible_test_mat[i, p - 1] = -(arma_coef[i - 1]) / (arma_coef[p - 1]);
+                        stationary_test_mat[i, p - 1] = -(arma_coef[i - 1]) / (arma_coef[p - 1]);
                     }
-                    Vector<System.Numerics.Complex> invertible_test_value = invertible_test_mat.Evd().EigenValues;
+                    Vector<System.Numerics.Complex> stationary_test_value = stationary_test_mat.Evd().EigenValues;
                     double eigen_calc = 0;
                     for (int i = 0; i < p; i++)
                     {
-                        eigen_calc = (invertible_test_value[i].Real * invertible_test_value[i].Real) + (invertible_test_value[i].Imaginary * invertible_test_value[i].Imaginary);
+                        eigen_calc = (stationary_test_value[i].Real * stationary_test_value[i].Real) + (stationary_test_value[i].Imaginary * stationary_test_value[i].Imaginary);
                         // A modulus of exactly 1 counts as a failure, so unit roots are rejected.
                         if (eigen_calc <= 1)
                         {
-                            test_invertibility = false;
+                            test_stationary = false;
                         }
                     }
                 }
                 #endregion
-                #region stationary test
-                bool test_stationary = true;
+                #region invertibility
+                bool test_invertibility = true;
                 if (q > 0)
                 {
                     // This is the companion of 1 + theta_1 z + ... + theta_q z^q, for the MA
@@ -1250,16 +1250,16 @@ namespace ARIMA
                         eigen_calc = (invertible_test_value[i].Real * invertible_test_value[i].Real) + (invertible_test_value[i].Imaginary * invertible_test_value[i].Imaginary);
                         if (eigen_calc <= 1)
                         {
-                            test_stationary = false;
+                            test_invertibility = false;
                         }
                     }
                 }
                 else
                 {
-                    test_stationary = true;
+                    test_invertibility = true;
                 } // if q==0 then test_q = true.
                 #endregion
-                if (!test_invertibility || !test_stationary)
+                if (!test_stationary || !test_invertibility)
                 {
                     arma_test = false;
                 }
@@ -1536,10 +1536,10 @@ namespace ARIMA
                 }
                 v[i] = v2_val;
             }
-            DenseVector ar_params2 = new DenseVector(q + 1);
+            DenseVector ma_params = new DenseVector(q + 1);
             if (q > 0)
             {
-                ar_params2 = (DenseVector)estimate_MA_coef(v, q);
+                ma_params = (DenseVector)estimate_MA_coef(v, q);
             }
             DescriptiveStatistics x_bar = new DescriptiveStatistics(data); // mean and variance
             double mean_est = x_bar.Mean;
@@ -1557,7 +1557,7 @@ namespace ARIMA
                 }
                 for (int i = 0; i < q; i++)
                 {
-                    vec_all[p + i] = ar_params2[i];
+                    vec_all[p + i] = ma_params[i];
                 }
             }
             else
@@ -1568,7 +1568,7 @@ namespace ARIMA
                 }
                 for (int i = 0; i < q; i++)
                 {
-                    vec_all[p + i] = ar_params2[i];
+                    vec_all[p + i] = ma_params[i];
                 }
                 for (int i = 0; i < 1; i++)
                 {
@@ -1951,10 +1951,10 @@ namespace ARIMA
             OLS(y, X, intercept, out coef, out stderr, out residuals);
 
             VectorBuilder<double> VB = Vector<double>.Build;
-            Vector<double> fitted_value = VB.Dense(n_used);
+            Vector<double> aligned_residuals = VB.Dense(n_used);
             // Residuals are right-aligned into a length-n vector. The first order positions stay
             // zero and are included in the variance below.
-            fitted_value.SetSubVector((n_used - residuals.Count), residuals.Count, residuals);
+            aligned_residuals.SetSubVector((n_used - residuals.Count), residuals.Count, residuals);
             x_mean = 0;
             if (intercept)
             {
@@ -1970,9 +1970,9 @@ namespace ARIMA
                 }
 
             }
-            DescriptiveStatistics x_temp2 = new DescriptiveStatistics(fitted_value); // mean and variance
+            DescriptiveStatistics x_temp2 = new DescriptiveStatistics(aligned_residuals); // mean and variance
             sigma2_e = x_temp2.Variance;
-            residuals = fitted_value;
+            residuals = aligned_residuals;
         }
         #endregion
         #region embed
@@ -3481,7 +3481,7 @@ namespace ARIMA
             Vector<double> coef, bool intercept, Vector<double> residuals, int nstep, double sig_squre, double ci,
             out Vector<double> lowerB, out Vector<double> upperB)
         {
-            ARIMA current_wrapper2 = new ARIMA();
+            ARIMA current_wrapper = new ARIMA();
             DenseVector diff_data = new DenseVector(1);
             if (d > 0)
             {
@@ -3494,7 +3494,7 @@ namespace ARIMA
 
 
             DenseVector train_data_diff = diff_data;
-            Vector<double> f_fcst = current_wrapper2.ARMA_forecast_New(train_data_diff, p, q, coef, intercept,
+            Vector<double> f_fcst = current_wrapper.ARMA_forecast_New(train_data_diff, p, q, coef, intercept,
                 residuals, nstep);
             double[] temp_data = data;
             // Stores the last value at each differencing level, from level 0 upward, for use when
@@ -3513,13 +3513,13 @@ namespace ARIMA
                 double temp = diff_train[d - 1 - i];
                 // cumsum_Vec returns a new vector each pass, so the residual and data inputs stay
                 // untouched.
-                f_fcst = current_wrapper2.cumsum_Vec(f_fcst);
+                f_fcst = current_wrapper.cumsum_Vec(f_fcst);
                 for (int j = 0; j < f_fcst.Count; j++)
                 {
                     f_fcst[j] = f_fcst[j] + temp;
                 }
             }
-            current_wrapper2.Arima_Confidence(coef, p, d, q, nstep, sig_squre, ci, f_fcst, out lowerB, out upperB);
+            current_wrapper.Arima_Confidence(coef, p, d, q, nstep, sig_squre, ci, f_fcst, out lowerB, out upperB);
             return f_fcst;
         }
         public Vector<double> ARMA_forecast_New(Vector<double> data, int p, int q,

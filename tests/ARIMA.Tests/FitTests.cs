@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ARIMA.Tests
 {
-    /// <summary>Job 1: fitting a model of a given order through the native optimiser.</summary>
+    /// <summary>Fitting a model of a given order through the native optimiser.</summary>
     public class FitTests
     {
         private readonly ARIMA model = new ARIMA();

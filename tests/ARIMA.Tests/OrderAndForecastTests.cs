@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ARIMA.Tests
 {
-    /// <summary>Jobs 2 to 4: choosing the order, forecasting held-out points, forecasting with bounds.</summary>
+    /// <summary>Choosing the order, forecasting held-out points, forecasting with bounds.</summary>
     public class OrderAndForecastTests
     {
         private readonly ARIMA model = new ARIMA();

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ARIMA.Tests
 {
-    /// <summary>Jobs 5 to 10: the statistics that the fits and the order choice rest on.</summary>
+    /// <summary>The statistics that the fits and the order choice rest on.</summary>
     public class StatisticsTests
     {
         private readonly ARIMA model = new ARIMA();

@@ -1073,7 +1073,7 @@ namespace ARIMA
             int xLength = xv.Count;
             // The output has Count - lag elements. An input not longer than lag gives an empty or
             // invalid vector.
-            Vector<double> output = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(xLength - lag);
+            Vector<double> output = Vector<double>.Build.Dense(xLength - lag);
             for (int i = 0; i < xLength - lag; i++)
             {
                 output[i] = xv[i + lag] - xv[i];
@@ -1085,7 +1085,7 @@ namespace ARIMA
         {
             Vector<double> xv = new DenseVector(x);
             int xLength = xv.Count;
-            Vector<double> output = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(xLength - lag);
+            Vector<double> output = Vector<double>.Build.Dense(xLength - lag);
             for (int i = 0; i < xLength - lag; i++)
             {
                 output[i] = xv[i + lag] - xv[i];
@@ -1639,7 +1639,7 @@ namespace ARIMA
 
             return final_result;
         }
-        public Matrix<double> compute_T(MathNet.Numerics.LinearAlgebra.Double.Vector ta, int q)
+        public Matrix<double> compute_T(Vector ta, int q)
         {
             Matrix<double> A = new DenseMatrix(q + 1, q + 1);
             Matrix<double> A1 = new DenseMatrix(q + 1, q + 1);
@@ -1733,11 +1733,11 @@ namespace ARIMA
             double[] pacfValue = new double[maxLag];
 
             double[] rho = ACF(input, maxLag + 1);
-            Matrix<double> rhoM = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.OfColumnArrays(new double[][] { rho });
+            Matrix<double> rhoM = DenseMatrix.OfColumnArrays(new double[][] { rho });
             Matrix<double> rhoH = rhoM.SubMatrix(1, maxLag, 0, 1);
 
-            Matrix<double> d = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.Create(maxLag, maxLag, 0);
-            Matrix<double> rhoK = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.Create(maxLag, 1, 0);
+            Matrix<double> d = DenseMatrix.Create(maxLag, maxLag, 0);
+            Matrix<double> rhoK = DenseMatrix.Create(maxLag, 1, 0);
             int iRho;
             for (int i = 0; i < maxLag; i++)
             {
